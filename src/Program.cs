@@ -352,7 +352,7 @@ namespace IGI2GameFileIntegrityChecker
                     // FileMode.Create truncates any existing corrupted copy. A zero-length file
                     // skips the loop and still ends at 100.
                     Directory.CreateDirectory(Path.GetDirectoryName(job.LocalPath));
-                    using (var fs = new FileStream(job.LocalPath, FileMode.Create, FileAccess.Write))
+                    using (var fs = new FileStream(job.LocalPath, System.IO.FileMode.Create, FileAccess.Write))
                     {
                         int copied = 0;
                         while (copied < total)
