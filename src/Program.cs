@@ -144,10 +144,13 @@ namespace IGI2GameFileIntegrityChecker
 
                     try
                     {
-                        var github = new GitHubClient(new ProductHeaderValue("IGI2Tool"));
+                        var github = new GitHubClient(new ProductHeaderValue("IGI2Tool"), GitHubApiAddress);
                         var credentials = new Octokit.Credentials("YOUR_GITHUB_TOKEN");
                         github.Credentials = credentials;
 
+                        var core = (await github.RateLimit.GetRateLimits()).Resources.Core;
+                        Console.ForegroundColor = ConsoleColor.Green;
+                        Console.WriteLine($"ℹ️  GitHub API rate limit: {core.Remaining}/{core.Limit} requests left, resets at {core.Reset.LocalDateTime:T}\n");
                         Console.ResetColor();
                     }
                     catch
@@ -304,7 +307,7 @@ namespace IGI2GameFileIntegrityChecker
                         continue;
                     }
 
-                    var github = new GitHubClient(new ProductHeaderValue("IGI2Tool"));
+                    var github = new GitHubClient(new ProductHeaderValue("IGI2Tool"), GitHubApiAddress);
                     var credentials = new Octokit.Credentials("YOUR_GITHUB_TOKEN");
                     github.Credentials = credentials;
 
@@ -460,11 +463,17 @@ namespace IGI2GameFileIntegrityChecker
             return path;
         }
 
+        // The API's base address can be set from the environment, so a run can be pointed at
+        // another server than GitHub's.
+        private static Uri GitHubApiAddress =>
+            new Uri(Environment.GetEnvironmentVariable("IGI2_GITHUB_API_URL") ?? GitHubClient.GitHubApiUrl.ToString());
+
         private static bool IsInternetAvailable()
         {
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://www.google.com");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(
+                    Environment.GetEnvironmentVariable("IGI2_INTERNET_CHECK_URL") ?? "https://www.google.com");
                 // The timeout of 3 seconds bounds each probe. Any exception or non-200 status
                 // counts as offline.
                 request.Timeout = 3000;
