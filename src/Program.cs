@@ -319,11 +319,11 @@ namespace IGI2GameFileIntegrityChecker
                     // used.
                     var file = contentList[0];
                     byte[] data;
-                    // Inline content is used when it decodes as Base64. Otherwise the raw download
-                    // URL is fetched.
-                    if (!string.IsNullOrWhiteSpace(file.Content) && IsBase64(file.Content))
+                    // Inline content is used when the Base64 the API sent decodes. Octokit's Content
+                    // holds it already decoded as text. Otherwise the raw download URL is fetched.
+                    if (!string.IsNullOrWhiteSpace(file.EncodedContent) && IsBase64(file.EncodedContent))
                     {
-                        data = Convert.FromBase64String(file.Content);
+                        data = Convert.FromBase64String(file.EncodedContent);
                     }
                     else if (!string.IsNullOrWhiteSpace(file.DownloadUrl))
                     {
