@@ -59,6 +59,7 @@ namespace IGI2GameFileIntegrityChecker.Tests
         public string Finish(int seconds = 60)
         {
             Assert.True(process.WaitForExit(seconds * 1000), $"Still running:\n{Output}");
+            // Without a time-out it also waits for the last of the redirected output.
             process.WaitForExit();
             return Output;
         }
