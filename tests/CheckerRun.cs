@@ -64,13 +64,14 @@ namespace IGI2GameFileIntegrityChecker.Tests
             return Output;
         }
 
-        /// <summary>A fresh game folder: a copy of the given folder under the clone, stubs/game-files by default.</summary>
-        public static string GameFolder(string from = "stubs/game-files")
+        /// <summary>A fresh game folder: a copy of stubs/game-files, which scans clean.</summary>
+        public static string GameFolder()
         {
+            string placeholders = Path.Combine(Root, "stubs/game-files");
             string folder = Path.Combine(Path.GetTempPath(), "igi2-" + Guid.NewGuid().ToString("N"));
-            foreach (var file in Directory.GetFiles(Path.Combine(Root, from), "*", SearchOption.AllDirectories))
+            foreach (var file in Directory.GetFiles(placeholders, "*", SearchOption.AllDirectories))
             {
-                string target = Path.Combine(folder, Path.GetRelativePath(Path.Combine(Root, from), file));
+                string target = Path.Combine(folder, Path.GetRelativePath(placeholders, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }

@@ -67,7 +67,6 @@ while (true)
             ["type"] = "file",
             ["name"] = Path.GetFileName(filePath),
             ["path"] = filePath,
-            ["size"] = new FileInfo(local).Length,
             ["encoding"] = "base64",
             ["content"] = content.ToString(),
             ["download_url"] = host + "raw/" + filePath,
