@@ -288,8 +288,9 @@ namespace IGI2GameFileIntegrityChecker
         }
 
         /// <summary>
-        /// Retries until the file is written or the downloaded bytes fail the hash check. Network
-        /// and API errors loop forever with a pause.
+        /// Retries until the file is written, the downloaded bytes fail the hash check, or the API
+        /// answers bad credentials or a missing path. Other network and API errors loop forever
+        /// with a pause.
         /// </summary>
         private static async Task DownloadFileFromGitHub(string owner, string repo, string branch, DownloadJob job)
         {
@@ -384,6 +385,13 @@ namespace IGI2GameFileIntegrityChecker
                     // Rate limiting waits a minute and retries without counting as an error.
                     await Task.Delay(60000);
                     continue;
+                }
+                catch (ApiException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized || ex.StatusCode == HttpStatusCode.NotFound)
+                {
+                    // These fail the same way on every try, so the job ends as an error.
+                    job.Status = "Error";
+                    job.Progress = -1;
+                    break;
                 }
                 catch
                 {

@@ -26,21 +26,26 @@ namespace IGI2GameFileIntegrityChecker.Tests
         }
 
         [Fact]
-        public void DownloadFailingItsHashIsNotWritten()
+        public void DownloadFailingItsHashOrMissingFromTheRepositoryIsNotWritten()
         {
             string game = CheckerRun.GameFolder();
             File.AppendAllText(Path.Combine(game, "Config.qsc"), "changed");
+            File.AppendAllText(Path.Combine(game, "Weapons/weapons.res"), "changed");
             string repository = CheckerRun.GameFolder();
             File.WriteAllText(Path.Combine(repository, "Config.qsc"), "tampered");
+            File.Delete(Path.Combine(repository, "Weapons/weapons.res"));
             int port = StandIn.FreePort();
 
             using var api = new StandIn(port, repository);
             using var run = new CheckerRun(game, "1\n\n", StandIn.Settings(port));
             string output = run.Finish();
 
-            Assert.Contains("❌ [WAITING]  -1%  Config.qsc", output.Substring(output.LastIndexOf("📦")));
+            string final = output.Substring(output.LastIndexOf("📦"));
+            Assert.Contains("❌ [WAITING]  -1%  Config.qsc", final);
+            Assert.Contains("❌ [WAITING]  -1%  Weapons/weapons.res", final);
             Assert.Contains("✅ Repair process complete.", output);
             Assert.EndsWith("changed", File.ReadAllText(Path.Combine(game, "Config.qsc")));
+            Assert.EndsWith("changed", File.ReadAllText(Path.Combine(game, "Weapons/weapons.res")));
         }
 
         [Fact]
