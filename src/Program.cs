@@ -28,12 +28,16 @@ namespace IGI2GameFileIntegrityChecker
 
     public class Program
     {
+        // Registered from the static constructor, which runs before Main's body is compiled: that
+        // body holds Octokit types, so a resolver registered inside it would come too late. It
+        // supplies the embedded copy whenever normal loading of Octokit fails.
+        static Program()
+        {
+            LoadOctokitDLLFile();
+        }
+
         public static async Task Main()
         {
-            // Registered first so the resolver is in place before any Octokit type is needed. It
-            // supplies the embedded copy whenever normal assembly loading fails.
-            LoadOctokitDLLFile();
-
             Console.OutputEncoding = System.Text.Encoding.UTF8;
             Console.Title = "IGI 2: Game File Integrity Checker";
             PrintHeader();

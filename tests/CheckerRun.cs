@@ -19,9 +19,16 @@ namespace IGI2GameFileIntegrityChecker.Tests
         private readonly Process process;
         private readonly StringBuilder output = new StringBuilder();
 
+        public static readonly string Program = Path.Combine(Root, "src/bin/Release/net48/IGI2GameFileIntegrityChecker.exe");
+
         public CheckerRun(string gameFolder, string input, params (string Name, string Value)[] settings)
+            : this(Program, gameFolder, input, settings)
         {
-            var start = new ProcessStartInfo("mono", Path.Combine(Root, "src/bin/Release/net48/IGI2GameFileIntegrityChecker.exe"))
+        }
+
+        public CheckerRun(string program, string gameFolder, string input, params (string Name, string Value)[] settings)
+        {
+            var start = new ProcessStartInfo("mono", program)
             {
                 WorkingDirectory = gameFolder,
                 RedirectStandardInput = true,
