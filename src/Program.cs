@@ -332,7 +332,10 @@ namespace IGI2GameFileIntegrityChecker
                     }
                     else if (!string.IsNullOrWhiteSpace(file.DownloadUrl))
                     {
-                        data = await new WebClient().DownloadDataTaskAsync(file.DownloadUrl);
+                        using (var client = new WebClient())
+                        {
+                            data = await client.DownloadDataTaskAsync(file.DownloadUrl);
+                        }
                     }
                     else
                     {
@@ -575,8 +578,10 @@ namespace IGI2GameFileIntegrityChecker
         {
             AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
             {
-                // Answers every failed resolution with the embedded Octokit, whatever name was
-                // requested. It returns null when the resource is absent.
+                // Answers only a failed resolution of Octokit with the embedded copy. It returns
+                // null for any other name, and when the resource is absent.
+                if (new AssemblyName(e.Name).Name != "Octokit")
+                    return null;
                 string resourceName = $"IGI2GameFileIntegrityChecker.Resources.Octokit.dll";
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                 {
