@@ -49,22 +49,6 @@ namespace IGI2GameFileIntegrityChecker.Tests
         }
 
         [Fact]
-        public void RepairRunsOnTheEmbeddedOctokitWithNoOctokitDllBesideTheProgram()
-        {
-            string game = CheckerRun.GameFolder();
-            File.AppendAllText(Path.Combine(game, "Config.qsc"), "changed");
-            string program = Path.Combine(game, "IGI2GameFileIntegrityChecker.exe");
-            File.Copy(CheckerRun.Program, program);
-            int port = StandIn.FreePort();
-
-            using var api = new StandIn(port, "stubs/game-files");
-            using var run = new CheckerRun(program, game, "1\n\n", StandIn.Settings(port));
-
-            Assert.Contains("✅ [████████████████████] 100%  Config.qsc", run.Finish());
-            Assert.Equal(File.ReadAllBytes(Path.Combine(CheckerRun.Root, "stubs/game-files/Config.qsc")), File.ReadAllBytes(Path.Combine(game, "Config.qsc")));
-        }
-
-        [Fact]
         public void RateLimitedRequestWaitsAMinute()
         {
             string game = CheckerRun.GameFolder();

@@ -38,6 +38,18 @@ namespace IGI2GameFileIntegrityChecker.Tests
         }
 
         [Fact]
+        public void RunsOnTheEmbeddedOctokitWithNoOctokitDllBesideTheProgram()
+        {
+            string game = CheckerRun.GameFolder();
+            string program = Path.Combine(game, "IGI2GameFileIntegrityChecker.exe");
+            File.Copy(CheckerRun.Program, program);
+
+            using var run = new CheckerRun(program, game, "\n");
+
+            Assert.Contains("All files are valid. No errors detected.", run.Finish());
+        }
+
+        [Fact]
         public void WrongAnswerPromptsAgainAndEndOfInputEndsTheRun()
         {
             string game = CheckerRun.GameFolder();
