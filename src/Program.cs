@@ -65,9 +65,8 @@ namespace IGI2GameFileIntegrityChecker
 
                 if (!File.Exists(fullPath))
                 {
-                    string status = "❌ MISSING";
                     Console.ForegroundColor = ConsoleColor.Red;
-                    Console.WriteLine(status);
+                    Console.WriteLine("❌ MISSING");
                     missingFiles.Add(file);
                 }
                 else
@@ -81,23 +80,20 @@ namespace IGI2GameFileIntegrityChecker
                         // and the embedded hashes may use either case.
                         if (!string.Equals(actualHash, expectedHash, StringComparison.OrdinalIgnoreCase))
                         {
-                            string status = "❌ HASH MISMATCH";
                             Console.ForegroundColor = ConsoleColor.Yellow;
-                            Console.WriteLine(status);
+                            Console.WriteLine("❌ HASH MISMATCH");
                             hashMismatches.Add(file);
                         }
                         else
                         {
-                            string status = "✅ OK";
                             Console.ForegroundColor = ConsoleColor.Green;
-                            Console.WriteLine(status);
+                            Console.WriteLine("✅ OK");
                         }
                     }
                     else
                     {
-                        string status = "⚠️  NO HASH";
                         Console.ForegroundColor = ConsoleColor.DarkYellow;
-                        Console.WriteLine(status);
+                        Console.WriteLine("⚠️  NO HASH");
                     }
                 }
 
