@@ -58,10 +58,10 @@ namespace IGI2GameFileIntegrityChecker
                 Console.ForegroundColor = ConsoleColor.DarkGray;
                 // The counter is padded to three characters, for example "[  7/412]", so entry
                 // numbers up to 999 keep the columns aligned.
-                string line = $"[{currentFileNumber,3}/{requiredFiles.Count}]";
+                string counter = $"[{currentFileNumber,3}/{requiredFiles.Count}]";
                 string trimmedPath = TrimPath(file, 50);
 
-                Console.Write($"{line} {trimmedPath,-55}");
+                Console.Write($"{counter} {trimmedPath,-55}");
 
                 if (!File.Exists(fullPath))
                 {
