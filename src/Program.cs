@@ -578,7 +578,7 @@ namespace IGI2GameFileIntegrityChecker
                 // null for any other name, and when the resource is absent.
                 if (new AssemblyName(e.Name).Name != "Octokit")
                     return null;
-                string resourceName = $"IGI2GameFileIntegrityChecker.Resources.Octokit.dll";
+                string resourceName = "IGI2GameFileIntegrityChecker.Resources.Octokit.dll";
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                 {
                     if (stream == null)
